@@ -1,0 +1,94 @@
+using System.Collections.Generic;
+using System.Text;
+using SAPI_Lib.Message;
+using SAPI_Lib.Network;
+using Xunit;
+using Decoder = SAPI_Lib.Message.Decoder;
+using Encoder = SAPI_Lib.Message.Encoder;
+
+namespace SAPI_Lib.Tests
+{
+    /// <summary>
+    /// Encoding, decoding, sorting and comparing messages, without a connection.
+    /// </summary>
+    public class MessageTests
+    {
+        [Fact]
+        public void EncoderWritesEmptyCommandsMessagesAndFileRequests()
+        {
+            Assert.Equal("{\"StatusRequest\":{}}[EOJO]", Encoder.EmptyObjectString(CommandType.StatusRequest));
+
+            string start = Encoder.ToJSON(new StartMsg());
+            Assert.StartsWith("{\"Start\":{\"Hour\":0,", start);
+            Assert.EndsWith("}}[EOJO]", start);
+            Assert.DoesNotContain("Type", start);
+            Assert.DoesNotContain("ControllerVersion", start);
+            Assert.DoesNotContain("TerminalId", start);
+
+            Assert.Equal("{\"ScriptFile\":{\"Name\":\"a.pct\"}}[EOJO]", Encoder.RemoteProtocolFile("a.pct"));
+        }
+
+        [Fact]
+        public void DecoderReadsRepliesAddedInUnevenPieces()
+        {
+            string stream = "{\"Status\":{\"BoxID\":7}}[EOJO]{\"ProjectsList\":{\"Projectnames\":[\"a\",\"b\"],\"LatestProject\":\"b\"}}[EOJO]";
+            var decoder = new Decoder();
+
+            decoder.AddString(stream.Substring(0, 5));
+            Assert.False(decoder.NextObject());
+            byte[] middle = Encoding.UTF8.GetBytes(stream.Substring(5, 40));
+            decoder.AddBytes(middle, middle.Length);
+            decoder.AddString(stream.Substring(45));
+
+            Assert.True(decoder.NextObject());
+            Assert.Equal(CommandType.Status, decoder.Type);
+            Assert.Equal(7, Assert.IsType<StatusMsg>(decoder.TryGet()).Status.BoxID);
+
+            Assert.True(decoder.NextObject());
+            Assert.Equal(CommandType.ProjectsList, decoder.Type);
+            var projects = Assert.IsType<ProjectsListMsg>(decoder.TryGet()).ProjectsList;
+            Assert.Equal(new List<string> { "a", "b" }, projects.Projectnames);
+            Assert.Equal("b", projects.LatestProject);
+
+            Assert.False(decoder.NextObject());
+        }
+
+        [Fact]
+        public void DecoderHandlesAcksMissingObjectsOtherEndTagsAndReset()
+        {
+            var decoder = new Decoder();
+            Assert.Throws<NoObjectRead>(() => decoder.GetAs<StatusMsg>());
+
+            decoder.AddString("{\"ScriptAck\":{}}[EOJO]");
+            Assert.True(decoder.NextObject());
+            Assert.Equal(CommandType.ScriptAck, decoder.Type);
+            Assert.Null(decoder.TryGet());
+
+            decoder.AddString("{\"Status\":{\"Bo");
+            decoder.Reset();
+            decoder.AddString("{\"ShutdownAck\":{}}[EOJO]");
+            Assert.True(decoder.NextObject());
+            Assert.Equal("{\"ShutdownAck\":{}}", decoder.CurrentObject);
+
+            var tagged = new Decoder("#END#");
+            tagged.AddString("{\"Error\":{\"Message\":\"x\"}}#END#{\"Status\":{}}");
+            Assert.True(tagged.NextObject());
+            Assert.Equal("x", tagged.GetAs<ErrorMsg>().Error.Message);
+            Assert.False(tagged.NextObject());
+        }
+
+        [Fact]
+        public void SapiResponseSortsErrorsFromReplies()
+        {
+            var error = new SapiResponse(new ErrorMsg("bad", 1, 2));
+            Assert.False(error ? true : false);
+            Assert.Null(error.Response);
+            Assert.Equal("bad", error.Error!.Error.Message);
+
+            var status = new SapiResponse(new StatusMsg());
+            Assert.True(status ? true : false);
+            Assert.Null(status.Error);
+            Assert.IsType<StatusMsg>(status.Response);
+        }
+    }
+}
