@@ -68,6 +68,12 @@ namespace SAPI_Lib.Message
 
         private CommandType InternalType;
 
+        /// <summary>
+        /// One UTF-8 decoder state for the whole stream, so a character whose bytes fall into two
+        /// reads is kept whole.
+        /// </summary>
+        private System.Text.Decoder Utf8Decoder = Encoding.UTF8.GetDecoder();
+
 
         /// <summary>
         /// Creates a decoder with an optional end tag for JSON objects
@@ -101,6 +107,7 @@ namespace SAPI_Lib.Message
             CurrentObjectString = "";
             InternalType = CommandType.Unknown;
             Buffer = "";
+            Utf8Decoder.Reset();
         }
 
         /// <summary>
@@ -164,9 +171,11 @@ namespace SAPI_Lib.Message
         /// <param name="numberOfBytes">Number of bytes from</param>
         public void AddBytes(byte[] bytes, int numberOfBytes)
         {
-            // Bytes are decoded as ASCII, so non-ASCII characters become '?' even though the
-            // client sends UTF-8.
-            Buffer += System.Text.Encoding.ASCII.GetString(bytes, 0, numberOfBytes);
+            // Bytes are decoded as UTF-8, as the client sends them; an incomplete character waits
+            // in the decoder state for the next read.
+            char[] chars = new char[Utf8Decoder.GetCharCount(bytes, 0, numberOfBytes)];
+            Utf8Decoder.GetChars(bytes, 0, numberOfBytes, chars, 0);
+            Buffer += new string(chars);
         }
 
         /// <summary>
@@ -191,7 +200,7 @@ namespace SAPI_Lib.Message
             bool hasBytes = ExtractJSONObject();
 
             // Runs even when nothing was extracted; parsing the empty string leaves InternalType
-            // unchanged.
+            // Unknown.
             ReadCurrentObjectType();
 
             return hasBytes;
@@ -205,6 +214,7 @@ namespace SAPI_Lib.Message
             // The type is the name of the first JSON property, for example "Status" in
             // {"Status":{...}}.
             var reader = new JsonTextReader(new StringReader(CurrentObjectString));
+            InternalType = CommandType.Unknown;
 
             while (reader.Read())
             {

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Text;
 using SAPI_Lib.Message;
@@ -75,6 +76,32 @@ namespace SAPI_Lib.Tests
             Assert.True(tagged.NextObject());
             Assert.Equal("x", tagged.GetAs<ErrorMsg>().Error.Message);
             Assert.False(tagged.NextObject());
+        }
+
+        [Fact]
+        public void DecoderKeepsACharacterSplitBetweenReads()
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes("{\"ProjectsList\":{\"Projectnames\":[\"Søby\"]}}[EOJO]");
+            int split = Array.IndexOf(bytes, (byte)0xC3) + 1;
+            var decoder = new Decoder();
+
+            decoder.AddBytes(bytes[..split], split);
+            decoder.AddBytes(bytes[split..], bytes.Length - split);
+
+            Assert.True(decoder.NextObject());
+            Assert.Equal("Søby", decoder.GetAs<ProjectsListMsg>().ProjectsList.Projectnames[0]);
+        }
+
+        [Fact]
+        public void DecoderTypeIsUnknownWithoutACurrentObject()
+        {
+            var decoder = new Decoder();
+            decoder.AddString("{\"Data\":{}}[EOJO]");
+            Assert.True(decoder.NextObject());
+            Assert.Equal(CommandType.Data, decoder.Type);
+
+            Assert.False(decoder.NextObject());
+            Assert.Equal(CommandType.Unknown, decoder.Type);
         }
 
         [Fact]
