@@ -57,14 +57,14 @@ namespace SAPI_Lib.Message
             if (obj.GetType() != this.GetType())
                 return false;
 
-            // Type is a public field and is compared as well; a null field on either side makes
-            // the messages unequal or throws.
+            // Type is a public field and is compared as well; two null fields are equal, a null
+            // field and a set one are not.
             foreach (var field in GetType().GetFields())
             {
                 var obj1 = field.GetValue(this);
                 var obj2 = field.GetValue(obj);
 
-                if (obj2 == null || !obj1!.Equals(obj2))
+                if (!object.Equals(obj1, obj2))
                     return false;
             }
 
@@ -352,12 +352,14 @@ namespace SAPI_Lib.Message
         {
             string str = "";
 
-            foreach (var field in GetType().GetFields())
+            // Each model's fields in turn; lists are written as comma-separated values, and a null
+            // list as "[null]".
+            foreach (var model in Models ?? new List<ModelsStruct>())
+            foreach (var field in typeof(ModelsStruct).GetFields())
             {
-                // Lists are written as comma-separated values, and a null list as "[null]".
                 if (field.FieldType == typeof(List<int>))
                 {
-                    var list_int = field.GetValue(this);
+                    var list_int = field.GetValue(model);
                     if (list_int == null)
                     {
                         str += $"{field.Name}: [null]; ";
@@ -369,7 +371,7 @@ namespace SAPI_Lib.Message
                 }
                 else if (field.FieldType == typeof(List<double>))
                 {
-                    var list_int = field.GetValue(this);
+                    var list_int = field.GetValue(model);
                     if (list_int == null)
                     {
                         str += $"{field.Name}: [null]; ";
@@ -381,7 +383,7 @@ namespace SAPI_Lib.Message
                 }
                 else
                 {
-                    str += $"{field.Name}: {field.GetValue(this)}; ";
+                    str += $"{field.Name}: {field.GetValue(model)}; ";
                 }
             }
 
@@ -645,8 +647,8 @@ namespace SAPI_Lib.Message
         }
 
         /// <summary>
-        /// Compares every public field; list fields compare element by element in order, and a null
-        /// list on either side throws.
+        /// Compares every public field; list fields compare element by element in order, two null
+        /// lists are equal and a null list never equals a set one.
         /// </summary>
         public bool Equals(StatusStruct other)
         {
@@ -659,7 +661,7 @@ namespace SAPI_Lib.Message
                     var list2 = field.GetValue(this) as List<int>;
                     var list1 = field.GetValue(other) as List<int>;
 
-                    if (!list1!.SequenceEqual(list2!))
+                    if (list1 != list2 && (list1 == null || list2 == null || !list1.SequenceEqual(list2)))
                         return false;
                 }
                 else if (field.FieldType == typeof(List<double>))
@@ -667,14 +669,12 @@ namespace SAPI_Lib.Message
                     var list2 = field.GetValue(this) as List<double>;
                     var list1 = field.GetValue(other) as List<double>;
 
-                    if (!list1!.SequenceEqual(list2!))
+                    if (list1 != list2 && (list1 == null || list2 == null || !list1.SequenceEqual(list2)))
                         return false;
                 }
                 else
                 {
-                    // A null string field in this instance throws, since Equals is called on the
-                    // value.
-                    if (!field.GetValue(this).Equals(field.GetValue(other)))
+                    if (!object.Equals(field.GetValue(this), field.GetValue(other)))
                         return false;
                 }
             }
@@ -804,7 +804,7 @@ namespace SAPI_Lib.Message
                     var list2 = field.GetValue(this) as List<ushort>;
                     var list1 = field.GetValue(other) as List<ushort>;
 
-                    if (!list1!.SequenceEqual(list2!))
+                    if (list1 != list2 && (list1 == null || list2 == null || !list1.SequenceEqual(list2)))
                         return false;
                 }
                 else if (field.FieldType == typeof(List<double>))
@@ -812,12 +812,12 @@ namespace SAPI_Lib.Message
                     var list2 = field.GetValue(this) as List<double>;
                     var list1 = field.GetValue(other) as List<double>;
 
-                    if (!list1!.SequenceEqual(list2!))
+                    if (list1 != list2 && (list1 == null || list2 == null || !list1.SequenceEqual(list2)))
                         return false;
                 }
                 else
                 {
-                    if (!field.GetValue(this).Equals(field.GetValue(other)))
+                    if (!object.Equals(field.GetValue(this), field.GetValue(other)))
                         return false;
                 }
             }

@@ -111,9 +111,7 @@ namespace SAPI_Lib.Network
             if (other == null)
                 return false;
 
-            // IsNot is a flag test, so a type whose bits include the other's bits counts as
-            // matching here.
-            if (other.MsgType.IsNot(MsgType))
+            if (other.MsgType != MsgType)
                 return false;
 
             if (other.MsgObject == null && MsgObject == null)

@@ -117,5 +117,45 @@ namespace SAPI_Lib.Tests
             Assert.Null(status.Error);
             Assert.IsType<StatusMsg>(status.Response);
         }
+
+        [Fact]
+        public void EqualsTreatsAbsentFieldsAsValues()
+        {
+            var models = new ModelsMsg { Models = new List<ModelsStruct>() };
+            Assert.True(new ModelsMsg().Equals(new ModelsMsg()));
+            Assert.False(new ModelsMsg().Equals(models));
+            Assert.False(models.Equals(new ModelsMsg()));
+
+            var limits = new StatusStruct { LMCurrLimits = new List<double> { 1, 2 } };
+            Assert.True(new StatusMsg().Equals(new StatusMsg()));
+            Assert.True(limits.Equals(new StatusStruct { LMCurrLimits = new List<double> { 1, 2 } }));
+            Assert.False(new StatusStruct().Equals(limits));
+            Assert.False(limits.Equals(new StatusStruct()));
+            Assert.False(new StatusStruct().Equals(new StatusStruct { LoadedScript = "a" }));
+
+            var data = new DataStruct { TxTemp = new List<ushort> { 3 } };
+            Assert.True(new DataStruct().Equals(new DataStruct()));
+            Assert.False(new DataStruct().Equals(data));
+            Assert.False(data.Equals(new DataStruct()));
+        }
+
+        [Fact]
+        public void MessageEventArgsEqualOnlyForTheSameType()
+        {
+            var status = new MessageEventArgs(CommandType.Status, null);
+            Assert.True(status.Equals(new MessageEventArgs(CommandType.Status, null, "other")));
+            Assert.False(status.Equals(new MessageEventArgs(CommandType.ScriptAck, null)));
+        }
+
+        [Fact]
+        public void ModelsMsgPrintsEachModelsFields()
+        {
+            var models = new ModelsMsg { Models = new List<ModelsStruct> { new ModelsStruct { Resistivity = new List<double> { 1, 2 }, StationNumber = 3 } } };
+
+            string text = models.ToString();
+
+            Assert.StartsWith("Resistivity: 1,2; Thickness: [null]; ", text);
+            Assert.Contains("StationNumber: 3; ", text);
+        }
     }
 }
