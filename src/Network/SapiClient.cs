@@ -205,9 +205,10 @@ namespace SAPI_Lib.Network
         /// </summary>
         public void Dispose()
         {
-            // Shutdown throws if the socket was never connected, so disposing an unconnected
-            // client raises an exception.
-            _Socket.Shutdown(SocketShutdown.Send);
+            // Shutdown throws if the socket was never connected, so only a connected socket is
+            // shut down before it is closed.
+            if (_Socket.Connected)
+                _Socket.Shutdown(SocketShutdown.Send);
             _Socket.Close();
         }
 
@@ -229,6 +230,9 @@ namespace SAPI_Lib.Network
 
             _Connecting = true;
             _SocketEventArg.RemoteEndPoint = new IPEndPoint(ip, port);
+            // ConnectAsync sends any buffer it is given, so it gets an empty one; OnConnect hands
+            // the receive buffer back.
+            _SocketEventArg.SetBuffer(_Bytes, 0, 0);
 
             // ConnectAsync returns false when it finished synchronously; Completed is then not
             // raised, so the handler is called directly to start receiving.
@@ -280,8 +284,9 @@ namespace SAPI_Lib.Network
                 try
                 {
                     // ReceiveAsync returning false means data was already available and Completed
-                    // will not fire, so it is handled in this loop until a receive goes pending.
-                    while (!_Socket.ReceiveAsync(args))
+                    // will not fire, so it is handled in this loop until a receive goes pending or
+                    // the socket is no longer connected.
+                    while (_Socket.Connected && !_Socket.ReceiveAsync(args))
                     {
                         // Operation completed synchronously, handle it right away
                         switch (args.LastOperation)
@@ -317,6 +322,7 @@ namespace SAPI_Lib.Network
             _Connecting = false;
             if (args.SocketError == SocketError.Success)
             {
+                args.SetBuffer(_Bytes, 0, _Bytes.Length);
                 Connected?.Invoke(this, EventArgs.Empty);
             }
             else
@@ -340,6 +346,10 @@ namespace SAPI_Lib.Network
         /// </summary>
         private void OnDisconnect(SocketAsyncEventArgs args)
         {
+            // A new socket is always created, before Disconnected is raised, so IsConnected is
+            // false and a later Connect starts with an unconnected socket.
+            _Socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+
             switch (args.SocketError)
             {
                 case SocketError.Success:
@@ -348,10 +358,6 @@ namespace SAPI_Lib.Network
                     Disconnected?.Invoke(this, EventArgs.Empty);
                     break;
             }
-
-            // A new socket is always created, so a later Connect starts with an unconnected
-            // socket.
-            _Socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
         }
 
         private void OnRecieve(SocketAsyncEventArgs args)
@@ -407,9 +413,9 @@ namespace SAPI_Lib.Network
         /// <exception cref="CommandTypeException"></exception>
         public void SendCommand<T>(T commandStruct) where T : SapiMessage
         {
-            // Throws only when the type is not a Command and also includes Empty; any other type
-            // passes.
-            if (commandStruct.Type.IsNot(CommandType.Command) && commandStruct.Type.Is(CommandType.Empty))
+            // Throws when the type is not a Command or includes Empty, so only commands with data
+            // pass.
+            if (commandStruct.Type.IsNot(CommandType.Command) || commandStruct.Type.Is(CommandType.Empty))
                 throw new CommandTypeException($"Can't send {commandStruct.Type} as it is not a command");
 
             string str = SAPI_Lib.Message.Encoder.ToJSON<T>(commandStruct);
