@@ -833,8 +833,8 @@ namespace SAPI_Lib.Message
     /// </summary>
     public class DataMsg : SapiMessage
     {
-        public StatusStruct Status;
         public DataStruct Data;
+        public StatusStruct Status;
         public List<ModelsStruct> Models;
         public DataMsg() : base(CommandType.Data) { }
 

@@ -79,6 +79,17 @@ namespace SAPI_Lib.Tests
         }
 
         [Fact]
+        public void EncodedDataMsgDecodesAsData()
+        {
+            var decoder = new Decoder();
+            decoder.AddString(Encoder.ToJSON(new DataMsg { Data = new DataStruct { TxCur = 2.5 } }));
+
+            Assert.True(decoder.NextObject());
+            Assert.Equal(CommandType.Data, decoder.Type);
+            Assert.Equal(2.5, Assert.IsType<DataMsg>(decoder.TryGet()).Data.TxCur);
+        }
+
+        [Fact]
         public void DecoderKeepsACharacterSplitBetweenReads()
         {
             byte[] bytes = Encoding.UTF8.GetBytes("{\"ProjectsList\":{\"Projectnames\":[\"Søby\"]}}[EOJO]");
