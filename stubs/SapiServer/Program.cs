@@ -8,6 +8,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SAPI_Lib.Message;
 using Decoder = SAPI_Lib.Message.Decoder;
@@ -70,9 +71,22 @@ namespace SapiServer
             while ((count = stream.Read(bytes, 0, bytes.Length)) > 0)
             {
                 decoder.AddBytes(bytes, count);
-                while (decoder.NextObject())
+                while (true)
                 {
-                    stream.Write(Encoding.UTF8.GetBytes(Answer(decoder)));
+                    string reply;
+                    try
+                    {
+                        if (!decoder.NextObject())
+                            break;
+                        reply = Answer(decoder);
+                    }
+                    catch (JsonException e)
+                    {
+                        // Text that is no JSON, or doesn't fit its message, is still one message.
+                        reply = Error($"Can't read {decoder.CurrentObject}: {e.Message}");
+                    }
+
+                    stream.Write(Encoding.UTF8.GetBytes(reply));
                     if (decoder.Type == CommandType.Shutdown)
                         return false;
                 }
