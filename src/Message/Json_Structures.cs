@@ -1,5 +1,6 @@
 using Newtonsoft.Json;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
@@ -64,11 +65,23 @@ namespace SAPI_Lib.Message
                 var obj1 = field.GetValue(this);
                 var obj2 = field.GetValue(obj);
 
-                if (!object.Equals(obj1, obj2))
+                if (!FieldEquals(obj1, obj2))
                     return false;
             }
 
             return true;
+        }
+
+        /// <summary>
+        /// Two lists, such as the models, compare item by item with each item's Equals; any other
+        /// values with their Equals.
+        /// </summary>
+        internal static bool FieldEquals(object? obj1, object? obj2)
+        {
+            if (obj1 is IList list1 && obj2 is IList list2)
+                return list1.Cast<object>().SequenceEqual(list2.Cast<object>());
+
+            return object.Equals(obj1, obj2);
         }
     }
 
@@ -341,6 +354,14 @@ namespace SAPI_Lib.Message
 
         public ModelsStruct() { }
 
+        /// <summary>
+        /// Equal when each public field is equal, lists item by item, so models decoded from the
+        /// same JSON compare equal.
+        /// </summary>
+        public override bool Equals(object? obj)
+        {
+            return obj is ModelsStruct other && typeof(ModelsStruct).GetFields().All(field => SapiMessage.FieldEquals(field.GetValue(this), field.GetValue(other)));
+        }
     }
 
     public class ModelsMsg : SapiMessage

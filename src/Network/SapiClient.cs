@@ -262,6 +262,7 @@ namespace SAPI_Lib.Network
         /// </summary>
         private void OnCompleted(object? sender, SocketAsyncEventArgs args)
         {
+            var socket = _Socket;
             switch (args.LastOperation)
             {
                 case SocketAsyncOperation.Connect:
@@ -277,16 +278,17 @@ namespace SAPI_Lib.Network
                     break;
             }
 
-            // After a failed connect or a disconnect the socket is no longer connected, so the
-            // receive loop stops here.
-            if (_Socket.Connected)
+            // After a failed connect or a disconnect the socket has been replaced, so the receive
+            // loop stops here; a socket that Disconnect closed meanwhile throws below and is
+            // handled as a disconnect.
+            if (_Socket == socket)
             {
                 try
                 {
                     // ReceiveAsync returning false means data was already available and Completed
                     // will not fire, so it is handled in this loop until a receive goes pending or
-                    // the socket is no longer connected.
-                    while (_Socket.Connected && !_Socket.ReceiveAsync(args))
+                    // the socket is replaced.
+                    while (_Socket == socket && !_Socket.ReceiveAsync(args))
                     {
                         // Operation completed synchronously, handle it right away
                         switch (args.LastOperation)

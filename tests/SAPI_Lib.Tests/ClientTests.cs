@@ -104,6 +104,8 @@ namespace SAPI_Lib.Tests
             Assert.Throws<CommandTypeException>(() => client.SendCommand(CommandType.Start));
             AssertReads(server, "{\"StatusRequest\":{}}[EOJO]" + Encoder.ToJSON(new ProjectNameMsg("p")) + "raw[EOJO]");
 
+            // A Disconnect from a Received handler still raises Disconnected.
+            client.Received += (s, e) => client.Disconnect();
             Write(server, "{\"Status\":{\"Box");
             Write(server, "ID\":4}}[EOJO]");
             var received = log.Next("Received")!;

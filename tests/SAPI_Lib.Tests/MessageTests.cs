@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using Newtonsoft.Json;
 using SAPI_Lib.Message;
 using SAPI_Lib.Network;
 using Xunit;
@@ -136,6 +137,9 @@ namespace SAPI_Lib.Tests
             Assert.True(new ModelsMsg().Equals(new ModelsMsg()));
             Assert.False(new ModelsMsg().Equals(models));
             Assert.False(models.Equals(new ModelsMsg()));
+            string json = "{\"Models\":[{\"Resistivity\":[1.5],\"StationNumber\":3}]}";
+            Assert.True(JsonConvert.DeserializeObject<ModelsMsg>(json).Equals(JsonConvert.DeserializeObject<ModelsMsg>(json)));
+            Assert.False(JsonConvert.DeserializeObject<ModelsMsg>(json).Equals(JsonConvert.DeserializeObject<ModelsMsg>(json.Replace("1.5", "2.5"))));
 
             var limits = new StatusStruct { LMCurrLimits = new List<double> { 1, 2 } };
             Assert.True(new StatusMsg().Equals(new StatusMsg()));
