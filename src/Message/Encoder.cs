@@ -36,9 +36,7 @@ namespace SAPI_Lib.Message
             JObject mainObject = new();
             mainObject.Add(ObjectType.ToString(), new JObject());
 
-            string encoded = JsonConvert.SerializeObject(mainObject, SerializerSettings) + "[EOJO]";
-
-            return encoded;
+            return JsonConvert.SerializeObject(mainObject, SerializerSettings) + "[EOJO]";
         }
 
         public static byte[] EmptyObjectBytes(CommandType ObjectType)
@@ -51,8 +49,7 @@ namespace SAPI_Lib.Message
         {
             // Serializes the message's public fields, so the field name becomes the outer JSON
             // key, for example {"ScriptFile":{"Script":...}}; Type is excluded by its JsonIgnore.
-            string str = JsonConvert.SerializeObject(Object, SerializerSettings) + "[EOJO]";
-            return str;
+            return JsonConvert.SerializeObject(Object, SerializerSettings) + "[EOJO]";
         }
 
         public static byte[] ToJSONBytes<T>(T Object) where T : SapiMessage
