@@ -380,27 +380,23 @@ namespace SAPI_Lib.Message
             {
                 if (field.FieldType == typeof(List<int>))
                 {
-                    var list_int = field.GetValue(model);
-                    if (list_int == null)
+                    var list = field.GetValue(model) as List<int>;
+                    if (list == null)
                     {
                         str += $"{field.Name}: [null]; ";
                         continue;
                     }
-                    var list = list_int as List<int>;
-                    var asString = string.Join(",", list!.ToArray());
-                    str = str + field.Name + ": " + asString + "; ";
+                    str += $"{field.Name}: {string.Join(",", list)}; ";
                 }
                 else if (field.FieldType == typeof(List<double>))
                 {
-                    var list_int = field.GetValue(model);
-                    if (list_int == null)
+                    var list = field.GetValue(model) as List<double>;
+                    if (list == null)
                     {
                         str += $"{field.Name}: [null]; ";
                         continue;
                     }
-                    var list = list_int as List<double>;
-                    var asString = string.Join(",", list!.ToArray());
-                    str = str + field.Name + ": " + asString + "; ";
+                    str += $"{field.Name}: {string.Join(",", list)}; ";
                 }
                 else
                 {
@@ -619,27 +615,23 @@ namespace SAPI_Lib.Message
             {
                 if (field.FieldType == typeof(List<int>))
                 {
-                    var list_int = field.GetValue(this);
-                    if (list_int == null)
+                    var list = field.GetValue(this) as List<int>;
+                    if (list == null)
                     {
                         str += $"{field.Name}: [null]; ";
                         continue;
                     }
-                    var list = list_int as List<int>;
-                    var asString = string.Join(",", list!.ToArray());
-                    str = str + field.Name + ": " + asString + "; ";
+                    str += $"{field.Name}: {string.Join(",", list)}; ";
                 }
                 else if (field.FieldType == typeof(List<double>))
                 {
-                    var list_int = field.GetValue(this);
-                    if (list_int == null)
+                    var list = field.GetValue(this) as List<double>;
+                    if (list == null)
                     {
                         str += $"{field.Name}: [null]; ";
                         continue;
                     }
-                    var list = list_int as List<double>;
-                    var asString = string.Join(",", list!.ToArray());
-                    str = str + field.Name + ": " + asString + "; ";
+                    str += $"{field.Name}: {string.Join(",", list)}; ";
                 }
                 else
                 {
@@ -770,27 +762,23 @@ namespace SAPI_Lib.Message
                 // values.
                 if (field.FieldType == typeof(List<ushort>))
                 {
-                    var list_int = field.GetValue(this);
-                    if (list_int == null)
+                    var list = field.GetValue(this) as List<ushort>;
+                    if (list == null)
                     {
                         str += $"{field.Name}: [null]; ";
                         continue;
                     }
-                    var list = list_int as List<ushort>;
-                    var asString = string.Join(",", list!.ToArray());
-                    str = str + field.Name + ": " + asString + "; ";
+                    str += $"{field.Name}: {string.Join(",", list)}; ";
                 }
                 else if (field.FieldType == typeof(List<double>))
                 {
-                    var list_int = field.GetValue(this);
-                    if (list_int == null)
+                    var list = field.GetValue(this) as List<double>;
+                    if (list == null)
                     {
                         str += $"{field.Name}: [null]; ";
                         continue;
                     }
-                    var list = list_int as List<double>;
-                    var asString = string.Join(",", list!.ToArray());
-                    str = str + field.Name + ": " + asString + "; ";
+                    str += $"{field.Name}: {string.Join(",", list)}; ";
                 }
                 else
                 {
