@@ -45,16 +45,16 @@ namespace SAPI_Lib.Message
         /// that carry no data.
         /// </summary>
         EmptyCommand = Empty + Command,
-        StatusRequest = 0x141,
+        StatusRequest = EmptyCommand + 0x01,
         // Request the sapi status
-        ScriptFileRequest = 0x142,
+        ScriptFileRequest = EmptyCommand + 0x02,
         // Request the current script file name
-        Shutdown = 0x143,
+        Shutdown = EmptyCommand + 0x03,
         // Request shutdown
-        StopProduction = 0x145,    // Stop production and return to ProductionStopped state
-        ModelRequest = 0x146,
+        StopProduction = EmptyCommand + 0x05,    // Stop production and return to ProductionStopped state
+        ModelRequest = EmptyCommand + 0x06,
         // Request the name of the projects and the models belonging to the project
-        ProjectRequest = 0x147,
+        ProjectRequest = EmptyCommand + 0x07,
         // Request a list of the projects
 
         ScriptFile = Command + 0x01,
