@@ -278,7 +278,7 @@ namespace SAPI_Lib.Message
         public string TerminalId;
 
         //needed because of stop
-        public InfoStruct() : this(0, 0, 0, 0, 0, null!, null!, null!) { }
+        public InfoStruct() : this(0, 0, 0, 0, 0, null, null, null) { }
 
         /// <summary>
         /// Null strings are replaced with empty strings, so all three string fields are never null
